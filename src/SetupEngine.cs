@@ -2826,13 +2826,16 @@ internal static class SetupEngine
                     string.Empty);
             }
 
-            // Both streams are read to the end before waiting, so the process is not left blocked
-            // on an undrained output pipe while WaitForExit waits.
+            // Stderr is drained in the background while stdout is read here, so the process is not
+            // left blocked on a full stderr pipe while stdout or WaitForExit waits.
+            var stderrRead =
+                process.StandardError.ReadToEndAsync();
+
             string stdout =
                 process.StandardOutput.ReadToEnd();
 
             string stderr =
-                process.StandardError.ReadToEnd();
+                stderrRead.Result;
 
             process.WaitForExit();
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace SMBScanSetup.Tests;
@@ -131,5 +132,17 @@ public sealed class RuleTests : HostTest
         Assert.Contains("Share Access ScannerSMB : PASSED", log);
         Assert.Contains("[7/7] ตรวจสอบ Network...", log);
         Assert.Contains("Network : Private", log);
+    }
+
+    [Fact]
+    public void RunCommand_ChildFillingStderrBeforeStdoutEnds_DoesNotHang()
+    {
+        // As icacls /T /C on a large tree where many files fail: more error text than a pipe holds.
+        var runCommand = typeof(SetupEngine).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var run = Task.Run(() => runCommand.Invoke(null,
+            ["powershell.exe", "-NoProfile -Command \"[Console]::Error.Write('x' * 200000); 'done'\""])!.ToString());
+
+        Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "RunCommand hung on a full stderr pipe");
+        Assert.Contains("done", run.Result);
     }
 }
