@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace SMBScanSetup;
@@ -13,7 +14,6 @@ namespace SMBScanSetup;
 internal static class SetupEngine
 {
     private const string ScanUser = "ScannerSMB";
-    private const string ScanPassword = "CHANGE_ME_SCAN_PASSWORD";
 
     /// <summary>
     /// Most PowerShell strings below spell the share as the literal 'Scan' instead of using this
@@ -402,12 +402,26 @@ internal static class SetupEngine
             Progress(
                 "[2/4] สร้าง Windows User...");
 
-            // /active:yes lets the copier log on straight away. The password is set here only, and
-            // the account is never updated later.
+            // Each install gets its own random password. "Sc#" adds the upper case, lower case and
+            // symbol that the local password policy asks for.
+            var passwordBytes = new byte[9];
+
+            using (var random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(passwordBytes);
+            }
+
+            var scanPassword =
+                "Sc#" + Convert.ToBase64String(passwordBytes);
+
+            // A new local account is enabled, so the copier can log on straight away. The password
+            // is set here only, passed on standard input so no command line shows it, and the
+            // account is never updated later.
             var createUser =
-                RunCommand(
-                    "net.exe",
-                    $"user \"{ScanUser}\" \"{ScanPassword}\" /add /active:yes");
+                RunPowerShell(
+                    "$p=ConvertTo-SecureString ([Console]::In.ReadLine()) -AsPlainText -Force; " +
+                    $"New-LocalUser -Name '{ScanUser}' -Password $p -ErrorAction Stop",
+                    scanPassword);
 
             if (createUser.ExitCode != 0)
             {
@@ -423,6 +437,10 @@ internal static class SetupEngine
             Progress(
                 "Windows User "
                 + $"{ScanUser} : CREATED");
+
+            Progress(
+                "User Password : "
+                + scanPassword);
 
             // Keeps scans from failing once the local password-expiry policy would expire the
             // account.
@@ -2781,7 +2799,8 @@ internal static class SetupEngine
     /// the callers parse. ExecutionPolicy Bypass keeps the local script policy from blocking it.
     /// </summary>
     private static CommandResult RunPowerShell(
-        string command)
+        string command,
+        string? input = null)
     {
         // The command is wrapped in double quotes on the command line, so inner double quotes are
         // backslash-escaped. Example: Write-Output "x" is passed as Write-Output \"x\".
@@ -2792,7 +2811,8 @@ internal static class SetupEngine
         return RunCommand(
             "powershell.exe",
             "-NoProfile -ExecutionPolicy Bypass -Command " +
-            $"\"{escaped}\"");
+            $"\"{escaped}\"",
+            input);
     }
 
     /// <summary>
@@ -2801,7 +2821,8 @@ internal static class SetupEngine
     /// </summary>
     private static CommandResult RunCommand(
         string fileName,
-        string arguments)
+        string arguments,
+        string? input = null)
     {
         try
         {
@@ -2814,6 +2835,7 @@ internal static class SetupEngine
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
+                        RedirectStandardInput = input != null,
                         CreateNoWindow = true
                     });
 
@@ -2824,6 +2846,13 @@ internal static class SetupEngine
                 return new CommandResult(
                     -1,
                     string.Empty);
+            }
+
+            // Input, such as a password, is written to standard input and closed.
+            if (input != null)
+            {
+                process.StandardInput.WriteLine(input);
+                process.StandardInput.Close();
             }
 
             // Stderr is drained in the background while stdout is read here, so the process is not

@@ -30,6 +30,13 @@ public sealed class JobTests : HostTest
         Assert.StartsWith("S-1-5-21-", WindowsHost.MarkerValue("UserSID"));
         Assert.Equal(WindowsHost.ScanFolder, WindowsHost.MarkerValue("ScanFolder"));
         Assert.Equal("", WindowsHost.SharePath());
+
+        // Each install sets its own password and shows it once for the copier's settings.
+        string password = WindowsHost.UserPassword();
+        Assert.Contains("User Password : " + password, lines);
+        WindowsHost.Reset();
+        SetupEngine.RunSetup();
+        Assert.NotEqual(password, WindowsHost.UserPassword());
     }
 
     [Fact]

@@ -135,14 +135,14 @@ public sealed class RuleTests : HostTest
     }
 
     [Fact]
-    public void RunCommand_ChildFillingStderrBeforeStdoutEnds_DoesNotHang()
+    public async Task RunCommand_ChildFillingStderrBeforeStdoutEnds_DoesNotHang()
     {
         // As icacls /T /C on a large tree where many files fail: more error text than a pipe holds.
         var runCommand = typeof(SetupEngine).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Static)!;
         var run = Task.Run(() => runCommand.Invoke(null,
-            ["powershell.exe", "-NoProfile -Command \"[Console]::Error.Write('x' * 200000); 'done'\""])!.ToString());
+            ["powershell.exe", "-NoProfile -Command \"[Console]::Error.Write('x' * 200000); 'done'\"", null])!.ToString());
 
-        Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "RunCommand hung on a full stderr pipe");
-        Assert.Contains("done", run.Result);
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(1))));
+        Assert.Contains("done", await run);
     }
 }

@@ -76,6 +76,9 @@ internal static class WindowsHost
 
     public static bool UserExists() => Run("net.exe", "user ScannerSMB").ExitCode == 0;
 
+    public static string UserPassword() =>
+        PowerShell("(Read-StandInState).Users | Where-Object Name -eq ScannerSMB | ForEach-Object Password");
+
     public static string UserSid() => PowerShell("(Get-LocalUser -Name ScannerSMB).SID.Value");
 
     public static string SharePath() =>

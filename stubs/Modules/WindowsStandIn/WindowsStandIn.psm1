@@ -52,6 +52,21 @@ function Get-LocalUser {
     [pscustomobject]@{ Name = $user.Name; Enabled = $user.Enabled; SID = [pscustomobject]@{ Value = $user.SID } }
 }
 
+# Keeps the password in the state file, so a run can show which one the account got.
+function New-LocalUser {
+    [CmdletBinding()]
+    param([Parameter(Mandatory)][string]$Name, [Parameter(Mandatory)][securestring]$Password)
+    $machine = Read-StandInState
+    if ($machine.Users | Where-Object Name -eq $Name) { Write-Error -Message "User $Name already exists." -Category ResourceExists; return }
+    $machine.Users = @($machine.Users) + [pscustomobject]@{
+        Name = $Name; SID = "$($machine.MachineSid)-$($machine.NextRid)"; Enabled = $true; PasswordNeverExpires = $false
+        Password = ConvertFrom-SecureString $Password -AsPlainText
+    }
+    $machine.NextRid++
+    Save-StandInState $machine
+    [pscustomobject]@{ Name = $Name; Enabled = $true }
+}
+
 function Set-LocalUser {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$Name, [bool]$PasswordNeverExpires)
