@@ -52,18 +52,22 @@ function Get-LocalUser {
     [pscustomobject]@{ Name = $user.Name; Enabled = $user.Enabled; SID = [pscustomobject]@{ Value = $user.SID } }
 }
 
-# Keeps the password in the state file, so a run can show which one the account got.
+# A new account gets the machine SID's next RID, as "net user /add" and New-LocalUser do. The
+# password is kept in the state file, so a run can show which one the account got.
+function Add-StandInUser($machine, [string]$Name, [bool]$Enabled, [string]$Password) {
+    $machine.Users = @($machine.Users) + [pscustomobject]@{
+        Name = $Name; SID = "$($machine.MachineSid)-$($machine.NextRid)"; Enabled = $Enabled; PasswordNeverExpires = $false; Password = $Password
+    }
+    $machine.NextRid++
+    Save-StandInState $machine
+}
+
 function New-LocalUser {
     [CmdletBinding()]
     param([Parameter(Mandatory)][string]$Name, [Parameter(Mandatory)][securestring]$Password)
     $machine = Read-StandInState
     if ($machine.Users | Where-Object Name -eq $Name) { Write-Error -Message "User $Name already exists." -Category ResourceExists; return }
-    $machine.Users = @($machine.Users) + [pscustomobject]@{
-        Name = $Name; SID = "$($machine.MachineSid)-$($machine.NextRid)"; Enabled = $true; PasswordNeverExpires = $false
-        Password = ConvertFrom-SecureString $Password -AsPlainText
-    }
-    $machine.NextRid++
-    Save-StandInState $machine
+    Add-StandInUser $machine $Name $true (ConvertFrom-SecureString $Password -AsPlainText)
     [pscustomobject]@{ Name = $Name; Enabled = $true }
 }
 
