@@ -753,7 +753,7 @@ internal static class SetupEngine
         // empty to skip the ACL rollback when the marker was never read.
         string storedSid = string.Empty;
         string scanFolder = string.Empty;
-        bool scanDeviceModified = false;
+        bool aclGranted = false;
         bool shareCreated = false;
         bool shareAccessAdded = false;
         bool firewallCreated = false;
@@ -949,7 +949,7 @@ internal static class SetupEngine
 
             // Set after a successful grant so that rollback removes this SID's entries from the
             // folder tree. Files and folders themselves are never deleted.
-            scanDeviceModified = true;
+            aclGranted = true;
 
             Progress(
                 "ScannerSMB NTFS : MODIFY");
@@ -1325,7 +1325,7 @@ internal static class SetupEngine
 
             // The icacls /remove with *SID drops this account's entries across the tree. Other
             // accounts' permissions and the files stay as they are.
-            if (scanDeviceModified
+            if (aclGranted
                 && !string.IsNullOrWhiteSpace(storedSid)
                 && !string.IsNullOrWhiteSpace(scanFolder))
             {
@@ -2179,7 +2179,7 @@ internal static class SetupEngine
 
         string storedSid = string.Empty;
         string scanFolder = string.Empty;
-        bool shareFileExists = false;
+        bool shareExists = false;
         // Assigned from the marker before any use. A missing value returns before the default is
         // ever read.
         bool shareCreatedBySolmevia = true;
@@ -2407,13 +2407,13 @@ internal static class SetupEngine
             }
 
             // Only "MATCH" reaches this point now. "NOTFOUND" does not contain "MATCH".
-            shareFileExists =
+            shareExists =
                 shareCheck.Output.Contains(
                     "MATCH",
                     StringComparison.OrdinalIgnoreCase);
 
             Progress(
-                shareFileExists
+                shareExists
                     ? "SMB Share Scan : VERIFIED"
                     : "SMB Share Scan : ALREADY ABSENT");
 
@@ -2497,7 +2497,7 @@ internal static class SetupEngine
             // way.
             if (shareCreatedBySolmevia)
             {
-                if (shareFileExists)
+                if (shareExists)
                 {
                     var removeShare =
                         RunPowerShell(
@@ -2523,7 +2523,7 @@ internal static class SetupEngine
             }
             else
             {
-                if (shareFileExists)
+                if (shareExists)
                 {
                     string accountName =
                         Environment.MachineName
