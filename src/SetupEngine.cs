@@ -15,10 +15,6 @@ internal static class SetupEngine
 {
     private const string ScanUser = "ScannerSMB";
 
-    /// <summary>
-    /// Most PowerShell strings below spell the share as the literal 'Scan' instead of using this
-    /// constant, so a rename has to change both.
-    /// </summary>
     private const string ShareName = "Scan";
 
     /// <summary>
@@ -94,11 +90,11 @@ internal static class SetupEngine
 
         Line("[2/8] ตรวจสอบ Windows User...");
 
-        // The literal name must match ScanUser. An existing account stops the install, so setup
-        // never resets the password of an account it did not create.
+        // An existing account stops the install, so setup never resets the password of an
+        // account it did not create.
         var userResult =
             RunCommand("net.exe",
-                "user \"ScannerSMB\"");
+                $"user \"{ScanUser}\"");
 
         if (userResult.ExitCode == 0)
         {
@@ -126,7 +122,7 @@ internal static class SetupEngine
         // later and the share is left as it is.
         var shareResult =
             RunPowerShell(
-                "$s=Get-SmbShare -Name 'Scan' -ErrorAction SilentlyContinue; " +
+                $"$s=Get-SmbShare -Name '{ShareName}' -ErrorAction SilentlyContinue; " +
                 "if($s){Write-Output $s.Path; exit 0}else{exit 1}");
 
         if (shareResult.ExitCode == 0 &&
@@ -524,7 +520,7 @@ internal static class SetupEngine
             // the whole share or only adding and revoking one access entry.
             var existingShareResult =
                 RunPowerShell(
-                    "$s=Get-SmbShare -Name 'Scan' -ErrorAction SilentlyContinue; " +
+                    $"$s=Get-SmbShare -Name '{ShareName}' -ErrorAction SilentlyContinue; " +
                     "if($s){Write-Output $s.Path; exit 0}else{exit 1}");
 
             string scanFolder;
@@ -1025,7 +1021,7 @@ internal static class SetupEngine
                 // way the stored path no longer describes the existing share.
                 var existingCheck =
                     RunPowerShell(
-                        "$s=Get-SmbShare -Name 'Scan' -ErrorAction SilentlyContinue; " +
+                        $"$s=Get-SmbShare -Name '{ShareName}' -ErrorAction SilentlyContinue; " +
                         "if(-not $s){exit 1}; " +
                         "if($s.Path -eq '" + safeScanFolder + "')" +
                         "{Write-Output 'MATCH'; exit 0}else{exit 2}");
@@ -1041,7 +1037,7 @@ internal static class SetupEngine
 
                 var accessExists =
                     RunPowerShell(
-                        "$a=Get-SmbShareAccess -Name 'Scan' -ErrorAction SilentlyContinue | " +
+                        $"$a=Get-SmbShareAccess -Name '{ShareName}' -ErrorAction SilentlyContinue | " +
                         "Where-Object {$_.AccountName -eq '" +
                         accountName +
                         "'}; if($a){Write-Output 'FOUND'; exit 0}else{exit 1}");
@@ -1162,7 +1158,7 @@ internal static class SetupEngine
             // effect still fails the phase and triggers rollback.
             var shareVerify =
                 RunPowerShell(
-                    "$s=Get-SmbShare -Name 'Scan' -ErrorAction SilentlyContinue; " +
+                    $"$s=Get-SmbShare -Name '{ShareName}' -ErrorAction SilentlyContinue; " +
                     "if($s -and $s.Path -eq '" +
                     safeScanFolder +
                     "'){Write-Output 'PASSED'; exit 0}else{exit 1}");
@@ -1295,7 +1291,7 @@ internal static class SetupEngine
             {
                 var rollback =
                     RunPowerShell(
-                        "Remove-SmbShare -Name 'Scan' -Force -ErrorAction SilentlyContinue");
+                        $"Remove-SmbShare -Name '{ShareName}' -Force -ErrorAction SilentlyContinue");
 
                 Progress(
                     rollback.ExitCode == 0
@@ -1509,7 +1505,7 @@ internal static class SetupEngine
 
             var shareResult =
                 RunPowerShell(
-                    "$s=Get-SmbShare -Name 'Scan' " +
+                    $"$s=Get-SmbShare -Name '{ShareName}' " +
                     "-ErrorAction SilentlyContinue; " +
                     "if($s -and $s.Path -eq '" +
                     safeScanFolder +
@@ -1903,7 +1899,7 @@ internal static class SetupEngine
 
             var shareCheck =
                 RunPowerShell(
-                    "$s=Get-SmbShare -Name 'Scan' " +
+                    $"$s=Get-SmbShare -Name '{ShareName}' " +
                     "-ErrorAction SilentlyContinue; " +
                     "if($s -and $s.Path -eq '" +
                     safeScanFolder +
@@ -1927,7 +1923,7 @@ internal static class SetupEngine
 
             var smbAccess =
                 RunPowerShell(
-                    "Get-SmbShareAccess -Name 'Scan' " +
+                    $"Get-SmbShareAccess -Name '{ShareName}' " +
                     "-ErrorAction SilentlyContinue | " +
                     "ForEach-Object {Write-Output " +
                     "($_.AccountName.ToString() + '|' + " +
@@ -2378,7 +2374,7 @@ internal static class SetupEngine
             // just skips the share.
             var shareCheck =
                 RunPowerShell(
-                    "$s=Get-SmbShare -Name 'Scan' " +
+                    $"$s=Get-SmbShare -Name '{ShareName}' " +
                     "-ErrorAction SilentlyContinue; " +
                     "if(-not $s){Write-Output 'NOTFOUND'; exit 0}; " +
                     "if($s.Path -eq '" +
@@ -2501,7 +2497,7 @@ internal static class SetupEngine
                 {
                     var removeShare =
                         RunPowerShell(
-                            "Remove-SmbShare -Name 'Scan' " +
+                            $"Remove-SmbShare -Name '{ShareName}' " +
                             "-Force -ErrorAction Stop");
 
                     if (removeShare.ExitCode != 0)
@@ -2532,7 +2528,7 @@ internal static class SetupEngine
 
                     var existingAccess =
                         RunPowerShell(
-                            "$a=Get-SmbShareAccess -Name 'Scan' " +
+                            $"$a=Get-SmbShareAccess -Name '{ShareName}' " +
                             "-ErrorAction SilentlyContinue | " +
                             "Where-Object {$_.AccountName -eq '" +
                             accountName +
