@@ -357,7 +357,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // STEP 1: Pre-check
+            // Pre-check
             // ==================================================
 
             Progress(
@@ -508,7 +508,6 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // STEP 5B-2:
             // Ownership + Marker
             // ==================================================
 
@@ -1583,7 +1582,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // Step 5 — Optional non-destructive checks
+            // Step 5 — Summary
             // ==================================================
 
             Progress(
@@ -1685,7 +1684,7 @@ internal static class SetupEngine
             string firewall = string.Empty;
 
             // ==================================================
-            // 1
+            // Managed installation
             // ==================================================
 
             Progress(
@@ -1772,7 +1771,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 2
+            // Windows User and SID
             // ==================================================
 
             Progress(
@@ -1811,7 +1810,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 3
+            // Scan folder and NTFS
             // ==================================================
 
             Progress(
@@ -1888,7 +1887,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 4
+            // SMB share and permission
             // ==================================================
 
             Progress(
@@ -1966,7 +1965,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 5
+            // SMB2 / SMB3 and TCP 445
             // ==================================================
 
             Progress(
@@ -2021,7 +2020,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 6
+            // Firewall
             // ==================================================
 
             Progress(
@@ -2078,7 +2077,7 @@ internal static class SetupEngine
             Progress(string.Empty);
 
             // ==================================================
-            // 7
+            // Network
             // ==================================================
 
             Progress(
