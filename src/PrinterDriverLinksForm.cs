@@ -80,8 +80,7 @@ internal sealed class PrinterDriverLinksForm : Form
             };
             button.FlatAppearance.BorderColor = Color.FromArgb(207, 217, 228);
             // Each handler captures the URL of its own row.
-            var url = site.Url;
-            button.Click += (_, _) => OpenManufacturerPage(url);
+            button.Click += (_, _) => OpenManufacturerPage(site.Url);
             layout.Controls.Add(button);
         }
         Controls.Add(layout);

@@ -2617,7 +2617,7 @@ internal static class SetupEngine
 
             // Without the folder there are no NTFS entries to remove, so the step is skipped
             // rather than failed.
-            if (System.IO.Directory.Exists(scanFolder))
+            if (Directory.Exists(scanFolder))
             {
                 var removeAcl =
                     RunCommand(
